@@ -40,7 +40,7 @@ static class ProgressWindow
             {
                 var application = new Application();
                 var window = (Window)XamlReader.Load(stream);
-                var title = (TextBlock)window.FindName("Heading");
+                var heading = (TextBlock)window.FindName("Heading");
                 var detail = (TextBlock)window.FindName("Detail");
                 var dismiss = (Button)window.FindName("Dismiss");
                 var clock = new Stopwatch();
@@ -58,7 +58,7 @@ static class ProgressWindow
                 Action<string, string> explain = delegate(string message, string hint)
                 {
                     timer.Stop();
-                    title.Text = message;
+                    heading.Text = message;
                     detail.Text = hint;
                     window.Topmost = false;
                     ((UIElement)window.FindName("Progress")).Visibility = Visibility.Collapsed;
@@ -97,7 +97,7 @@ static class ProgressWindow
                     if (success && !restart.IsRunning && clock.ElapsedMilliseconds >= 900)
                     {
                         restart.Start();
-                        title.Text = "Restarting Deno Updater";
+                        heading.Text = "Restarting Deno Updater";
                         detail.Text = "The new files are in place. Opening v" + args[0] + "…";
                         var installStep = (TextBlock)window.FindName("InstallStep");
                         installStep.Foreground = new SolidColorBrush(Color.FromRgb(115, 213, 201));
